@@ -115,7 +115,7 @@ namespace RemoteSitesConnector.Tests
         {
             Console.SetIn(new StringReader(string.Empty));
             Assert.Equal(0, Program.Main(new string[0]));
-            Assert.Contains("OPC leaf site1.Building.Floor1.Door.Contact", _output.ToString().Replace(" |", ""));
+            Assert.Contains("OPC | leaf site1.Building.Floor1.Door.Contact (MLD-site1-Door contact)", _output.ToString());
             Assert.Contains("OPC A&E | site1.ServerError (Address) Unlicensed", _output.ToString());
         }
 

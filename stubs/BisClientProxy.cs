@@ -151,7 +151,6 @@ namespace BisClientProxyWcfClient
         public void Dispose()
         {
             _loggedOn = false;
-            _alarmMessageCallbacks = null;
             BisLogger.Instance.WriteNormal("{0} | logged off", _serverName);
         }
 

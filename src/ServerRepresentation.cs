@@ -792,7 +792,10 @@ namespace RemoteSitesConnector
 
         private bool FindIdentifierFromLeaf(EntityIdentifier identifier, out CombiItemAndDetector leaf)
         {
-            return _EntityIdentifiersToLeaves.TryGetValue(identifier, out leaf);
+            lock (_EntityIdentifiersToLeaves)
+            {
+                return _EntityIdentifiersToLeaves.TryGetValue(identifier, out leaf);
+            }
         }
 
         private void AddWaitingNotification(LineConditionChangeNotification notification)
@@ -1030,7 +1033,7 @@ namespace RemoteSitesConnector
             }
             else
             {
-                bool res = _EntityIdentifiersToLeaves.TryGetValue(itemEntityIdentifier, out itemAndDetector);
+                bool res = FindIdentifierFromLeaf(itemEntityIdentifier, out itemAndDetector);
                 if (!res)
                 {
                     // the message is not relative to an item from this BIS server

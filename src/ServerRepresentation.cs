@@ -151,7 +151,7 @@ namespace RemoteSitesConnector
         /// <param name="rootNode">Das Namespace bekommen wir zugewiesen.</param>
         /// <param name="bsi">Enthaelt Verweis auf den BIS-Server und den Login-Namen.</param>
         public ServerRepresentation(MessagePoolClientManager manager, ICombiNode rootNode, BisServer bsi,
-            AlarmMessageDefinitions alarmMessageDefinitions, bool isSingleServedMode, string configFilepath)
+            AlarmMessageDefinitions alarmMessageDefinitions, bool isSingleServerMode, string configFilepath)
         {
             this._rootNode = rootNode;
             _OriginalServerName = bsi.ServerName;
@@ -162,18 +162,18 @@ namespace RemoteSitesConnector
             _clientProxyWcf = new BisClientProxyClientManager(_OriginalServerName);
             _alarmMessageForwarder = new AlarmMessageForwarder(manager, alarmMessageDefinitions, _clientProxyWcf, _serverName, _OriginalServerName);
 
-            _IsSingleServerMode = isSingleServedMode;
+            _IsSingleServerMode = isSingleServerMode;
 
             if (!_IsSingleServerMode)
             {
                 _ServerNamePrefix = _serverName + ".";
             }
 
-            System.IO.FileInfo _ipInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
+            System.IO.FileInfo assemblyFileInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
 
             //BIS-Server-Konfiguration auslesen
             String serverpartialpath = _OriginalServerName.Replace(":", "");
-            FileInfo fileInfo = new FileInfo(System.IO.Path.Combine(_ipInfo.DirectoryName, configFilepath, serverpartialpath + Definitions.FilterFileExtension));
+            FileInfo fileInfo = new FileInfo(System.IO.Path.Combine(assemblyFileInfo.DirectoryName, configFilepath, serverpartialpath + Definitions.FilterFileExtension));
             String filepath = System.IO.Path.Combine(fileInfo.DirectoryName, fileInfo.Name);
 
             try
@@ -443,7 +443,7 @@ namespace RemoteSitesConnector
         /// <returns></returns>
         public bool ExecuteCommand(ICombiItem address, ICommandValue command)
         {
-            bool _execResult = false;
+            bool execResult = false;
             string detectoraddr = address.QualifiedName.Substring(_ServerNamePrefix.Length);
 
             // get the configured qualified name (without cube prefix)
@@ -481,14 +481,14 @@ namespace RemoteSitesConnector
 
                 try
                 {
-                    _execResult = _clientProxyWcf.ExecuteCommand(detector, updatedCommand);
+                    execResult = _clientProxyWcf.ExecuteCommand(detector, updatedCommand);
                 }
                 catch (FaultException)
                 {
                 }
             }
 
-            return _execResult;
+            return execResult;
         }
 
         public bool SetActive()
@@ -533,7 +533,7 @@ namespace RemoteSitesConnector
             return bulk;
         }
 
-        private void HandleSuscribedDetectors(Detector[] detectors, ref List<string> displayNamesBulk, ref int nbSubscribeditems)
+        private void HandleSubscribedDetectors(Detector[] detectors, ref List<string> displayNamesBulk, ref int nbSubscribeditems)
         {
             // sort detector by descending order so that components are read before borders
             // components are located on BIS #1 and their names start with same prefix
@@ -601,7 +601,7 @@ namespace RemoteSitesConnector
                             bool res = false;
 
                             EntityIdentifier identifier = new EntityIdentifier(notification);
-                            res = FindIdentifierFromLeaf(identifier, out leaf);
+                            res = FindLeafFromIdentifier(identifier, out leaf);
                             if (res)
                             {
                                 WcfTracer.Instance.TraceOutputWithComputer(_serverName, "Fire event (waiting notification): item={0}, State={1}", leaf.CombiItem.QualifiedName, notification.NewLineCondition);
@@ -655,7 +655,7 @@ namespace RemoteSitesConnector
 
                 if (null != detectors)
                 {
-                    HandleSuscribedDetectors(detectors, ref displayNamesBulk, ref nbSubscribeditems);
+                    HandleSubscribedDetectors(detectors, ref displayNamesBulk, ref nbSubscribeditems);
                     HandleUnexistingAddresses(displayNamesBulk);
 
                     // At first, the events are sent...
@@ -790,7 +790,7 @@ namespace RemoteSitesConnector
             }
         }
 
-        private bool FindIdentifierFromLeaf(EntityIdentifier identifier, out CombiItemAndDetector leaf)
+        private bool FindLeafFromIdentifier(EntityIdentifier identifier, out CombiItemAndDetector leaf)
         {
             lock (_EntityIdentifiersToLeaves)
             {
@@ -815,7 +815,7 @@ namespace RemoteSitesConnector
                 bool res = false;
 
                 EntityIdentifier identifier = new EntityIdentifier(notification);
-                res = FindIdentifierFromLeaf(identifier, out leaf);
+                res = FindLeafFromIdentifier(identifier, out leaf);
                 if (res)
                 {
                     WcfTracer.Instance.TraceOutputWithComputer(_serverName, "Fire event: item={0}, State={1}", leaf.CombiItem.QualifiedName, notification.NewLineCondition);
@@ -1033,7 +1033,7 @@ namespace RemoteSitesConnector
             }
             else
             {
-                bool res = FindIdentifierFromLeaf(itemEntityIdentifier, out itemAndDetector);
+                bool res = FindLeafFromIdentifier(itemEntityIdentifier, out itemAndDetector);
                 if (!res)
                 {
                     // the message is not relative to an item from this BIS server

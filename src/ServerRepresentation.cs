@@ -473,10 +473,8 @@ namespace RemoteSitesConnector
                 remoteCommand.OpcServerClass = itemdetectorvalue.OpcServerClass;
                 remoteCommand.Address = detectoraddr.Replace("~~", "#");
 
-                var updatedCommand = remoteCommand as ICommandValue;
-
                 #region convert command value
-                updatedCommand = CommandConverter.RestoreValueForExecution(updatedCommand, itemdetectorvalue.OpcServerClass);
+                ICommandValue updatedCommand = CommandConverter.RestoreValueForExecution(remoteCommand, itemdetectorvalue.OpcServerClass);
                 #endregion
 
                 try
@@ -556,7 +554,7 @@ namespace RemoteSitesConnector
                     }
                     lock (_EntityIdentifiersToLeaves)
                     {
-                        var identifier = d.EntityIdentifier as Ixdalin.BIS.SystemInterfaceDataObjects.EntityIdentifier;
+                        var identifier = d.EntityIdentifier;
                         if (!_EntityIdentifiersToLeaves.ContainsKey(identifier))
                             // it can exists when Bis name changed dynamically, this can occur at startup
                             _EntityIdentifiersToLeaves.Add(identifier, item);
@@ -598,11 +596,9 @@ namespace RemoteSitesConnector
                         {
                             // Merke den Identifier
                             CombiItemAndDetector leaf;
-                            bool res = false;
 
                             EntityIdentifier identifier = new EntityIdentifier(notification);
-                            res = FindLeafFromIdentifier(identifier, out leaf);
-                            if (res)
+                            if (FindLeafFromIdentifier(identifier, out leaf))
                             {
                                 WcfTracer.Instance.TraceOutputWithComputer(_serverName, "Fire event (waiting notification): item={0}, State={1}", leaf.CombiItem.QualifiedName, notification.NewLineCondition);
                                 ForwardStateChangeNotification(notification.NewLineCondition, leaf);
@@ -812,11 +808,9 @@ namespace RemoteSitesConnector
             {
                 // Merke den Identifier
                 CombiItemAndDetector leaf;
-                bool res = false;
 
                 EntityIdentifier identifier = new EntityIdentifier(notification);
-                res = FindLeafFromIdentifier(identifier, out leaf);
-                if (res)
+                if (FindLeafFromIdentifier(identifier, out leaf))
                 {
                     WcfTracer.Instance.TraceOutputWithComputer(_serverName, "Fire event: item={0}, State={1}", leaf.CombiItem.QualifiedName, notification.NewLineCondition);
                     ForwardStateChangeNotification(notification.NewLineCondition, leaf);
@@ -864,7 +858,7 @@ namespace RemoteSitesConnector
             {
                 var aeEvent = _defaultAeCategory.PrepareAeEvent(leaf, (BisState)lineState);
 
-                leaf.Tag = new Nullable<bool>(true);
+                leaf.Tag = true;
                 aeEvent.Fire();
             }
         }
@@ -1015,7 +1009,7 @@ namespace RemoteSitesConnector
                 AlarmMessageForwarder.GetCallbackMethodName(newState), 
                 AlarmMessagesTracer.AddArg(null, "Remote id", (int)message.Identifier));
 
-            EventAttribute standardAttribute = (EventAttribute)message.AlarmLineCondition.CreateStandardAttribute();
+            EventAttribute standardAttribute = message.AlarmLineCondition.CreateStandardAttribute();
             standardAttribute.Identifier = 5042L;
             standardAttribute.ShortInfo = "AM_RemoteSystemName";
             standardAttribute.ValueType = "string";
@@ -1024,7 +1018,6 @@ namespace RemoteSitesConnector
             #region update the AlarmDetector entity Id to configured namespace for BIS #1 (since it can be a component instead)
 
             CombiItemAndDetector itemAndDetector;
-            Ixdalin.BIS.SystemInterfaceDataObjects.EntityIdentifier itemEntityIdentifier = message.AlarmDetector.EntityIdentifier as Ixdalin.BIS.SystemInterfaceDataObjects.EntityIdentifier;
 
             if (newState == EAlarmMessageState.Deleted)
             {
@@ -1033,8 +1026,7 @@ namespace RemoteSitesConnector
             }
             else
             {
-                bool res = FindLeafFromIdentifier(itemEntityIdentifier, out itemAndDetector);
-                if (!res)
+                if (!FindLeafFromIdentifier(message.AlarmDetector.EntityIdentifier, out itemAndDetector))
                 {
                     // the message is not relative to an item from this BIS server
                     return;
